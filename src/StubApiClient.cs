@@ -93,7 +93,7 @@ public sealed class StubApiClient : IDisposable
 
             // File.Create truncates any zip left from an earlier run, so stale bytes never mix
             // with the new download.
-            await using var fs = File.Create(destPath);
+            using var fs = File.Create(destPath);
             await resp.Content.CopyToAsync(fs, ct);
         }
         catch (Exception ex) when (IsNetworkFailure(ex))

@@ -57,7 +57,8 @@ public static class StubPackageDownloader
         // ExtractToDirectory creates the folder anyway; overwriteFiles true lets leftovers from a
         // partial cleanup be replaced instead of throwing IOException.
         Directory.CreateDirectory(destDir);
-        ZipFile.ExtractToDirectory(zipPath, destDir, overwriteFiles: true);
+        using var zip = ZipFile.OpenRead(zipPath);
+        zip.ExtractToDirectory(destDir, overwriteFiles: true);
     }
 
     public static string ComputeSha256Hex(string filePath)
