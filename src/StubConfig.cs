@@ -7,7 +7,7 @@ namespace SmartThrottleControllerSetup.Stub;
 public static class StubConfig
 {
     /// <summary>Base URL API của server.</summary>
-    public const string ApiBaseUrl = "https://api.example";
+    public static readonly string ApiBaseUrl = Environment.GetEnvironmentVariable("STUB_API_BASE_URL") ?? "https://api.example";
 
     /// <summary>Endpoint manifest setup đang publish (cung cấp zip_url/sha256/signature).</summary>
     public const string SetupManifestPath = "/api/setup/manifest";
