@@ -85,7 +85,9 @@ public sealed class StubApiClient : IDisposable
                 : new Uri(_http.BaseAddress!, relativeOrAbsoluteUrl);
 
             // ResponseHeadersRead streams the body straight to disk instead of buffering the whole
-            // zip in memory; the 30 s HttpClient timeout still covers the full copy.
+            // zip in memory; the HttpClient timeout stops at the headers, so this token bounds the copy.
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            timeout.CancelAfter(_http.Timeout);
             using var resp = await _http
                 .GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, ct);
 
@@ -94,7 +96,7 @@ public sealed class StubApiClient : IDisposable
             // File.Create truncates any zip left from an earlier run, so stale bytes never mix
             // with the new download.
             using var fs = File.Create(destPath);
-            await resp.Content.CopyToAsync(fs, ct);
+            await resp.Content.CopyToAsync(fs, timeout.Token);
         }
         catch (Exception ex) when (IsNetworkFailure(ex))
         {

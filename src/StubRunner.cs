@@ -33,7 +33,7 @@ public sealed class StubRunner
         {
             // Clearing the folder first keeps old files out of the new extraction when the
             // previous cleanup did not finish.
-            CleanupExtractDirWithRetry(extractDir);
+            await Task.Run(() => CleanupExtractDirWithRetry(extractDir));
 
             _log.Report("Đang tải setup.zip...");
 
@@ -100,7 +100,7 @@ public sealed class StubRunner
             TryDeleteFile(zipPath);
             // This runs after setup exits; if setup is still holding files, the bounded retry
             // leaves the leftovers for the next run's pre-clean.
-            CleanupExtractDirWithRetry(extractDir);
+            await Task.Run(() => CleanupExtractDirWithRetry(extractDir));
         }
     }
 
