@@ -15,7 +15,7 @@ public sealed class StubForm : Form
     public StubForm()
     {
         // Cửa sổ + bố cục tĩnh
-        Text = "Smart Throttle Controller";
+        Text = StubConfig.DisplayName;
         ClientSize = new Size(420, 110);
         StartPosition = FormStartPosition.CenterScreen;
         FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -72,17 +72,17 @@ public sealed class StubForm : Form
         catch (StubNetworkException ex)
         {
             MessageBox.Show(this, "Không kết nối được server:\n" + ex.Message,
-                "Smart Throttle Controller", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                StubConfig.DisplayName, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
         catch (StubVerificationException ex)
         {
             MessageBox.Show(this, "Gói cài đặt không hợp lệ:\n" + ex.Message,
-                "Smart Throttle Controller", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                StubConfig.DisplayName, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
         catch (Exception ex)
         {
             MessageBox.Show(this, "Lỗi không xác định:\n" + ex.Message,
-                "Smart Throttle Controller", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                StubConfig.DisplayName, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
         finally
         {
