@@ -19,7 +19,8 @@ public static class StubConfig
     public const string ReleasePublicKeyBase64 = "mPkZgWMnerfoKG52gLVnVTDKpvnUKxGoZMLts/EE0Fs=";
 
     /// <summary>
-    /// Both files sit beside the stub's own executable, so that folder must be writable.
+    /// setup.zip and the extract folder holding setup.exe sit beside the stub's own executable,
+    /// so that folder must be writable.
     /// </summary>
     public const string SetupZipFileName = "setup.zip";
     public const string SetupExeFileName = "setup.exe";
